@@ -265,7 +265,7 @@ namespace DALRITRO.AddressManagement
                 throw new Exception(MessageCannotFindConsoleURLShortcut);
 
             // Update *.url->URL config file
-            Utility.ReplaceSpecialText(consoleURLShortcut, @"(URL=" + _protocol + @"://)[^/]+(/)", @"${1}" + _serviceAddress + ":" + _webPort + @"${2}");
+            Utility.ReplaceSpecialText(consoleURLShortcut, @"(URL=)https?://[^/]+(/)", @"${1}" + _protocol + "://" + _serviceAddress + ":" + _webPort + @"${2}");
         }
 
         private void ConfigClient(bool isInstall)
