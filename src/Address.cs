@@ -90,26 +90,32 @@ namespace DALRITRO.AddressManagement
             // Stop service
             Utility.StopService("mbMgmtSvc");
 
-            // Config firowell
-            bool configFirewellResult = ConfigFirewell(out errorMessage);
+            bool configFirewellResult;
+            try
+            {
+                // Config firowell
+                configFirewellResult = ConfigFirewell(out errorMessage);
 
-            // Config services
-            ConfigService(isInstall);
+                // Config services
+                ConfigService(isInstall);
 
-            // Config console
-            ConfigConsole();
+                // Config console
+                ConfigConsole();
 
-            // config console url shortcut
-            ConfigConsoleUrlShortcut();
+                // config console url shortcut
+                ConfigConsoleUrlShortcut();
 
-            // Config client
-            ConfigClient(isInstall);
+                // Config client
+                ConfigClient(isInstall);
 
-            // Config reports
-            ConfigReports();
-
-            // Restart service
-            Utility.StartService("mbMgmtSvc");
+                // Config reports
+                ConfigReports();
+            }
+            finally
+            {
+                // Restart service, also when a step throws
+                Utility.StartService("mbMgmtSvc");
+            }
 
             return configFirewellResult;
         }

@@ -89,7 +89,7 @@ namespace DALRITRO.AddressManagement.Tests
         [InlineData("WebApp/web.config", null, "Cannot find the report configuration file.")]
         [InlineData("WebApp/web.config", "remoteHost", "Cannot find the remoteHost setting.")]
         [InlineData("WebApp/web.config", "ChartImageHandler", "Cannot find the ChartImageHandler setting.")]
-        public void SetServiceAddressOnServer_MissingFileOrSetting_ThrowsItsMessage(string file, string key, string message)
+        public void SetServiceAddressOnServer_MissingFileOrSetting_ThrowsItsMessageAndStartsService(string file, string key, string message)
         {
             string path = Path.Combine(_servicePath, file);
             if (key == null)
@@ -99,6 +99,7 @@ namespace DALRITRO.AddressManagement.Tests
 
             Exception e = Assert.Throws<Exception>(() => new Address(_servicePath, 8080, "mgmt.example.test", 8443, false).SetServiceAddressOnServer(false));
             Assert.Equal(message, e.Message);
+            Assert.Equal("running", ReadServiceState());
         }
 
         [Fact]
