@@ -403,23 +403,23 @@ namespace DALRITRO.AddressManagement
 
             foreach (string name in names)
             {
-                // The opened subkey is never disposed. It is kept open while
-                // DeleteAllDependencyKey recurses into it.
-                RegistryKey result = key.OpenSubKey(name, RegistryKeyPermissionCheck.ReadWriteSubTree);
-
-                string[] subKeys = result.GetSubKeyNames();
-                if (subKeys == null || subKeys.Length == 0)
-                    continue;
-
-                foreach (string subKeyName in subKeys)
+                // The opened subkey is kept open while DeleteAllDependencyKey recurses into it.
+                using (RegistryKey result = key.OpenSubKey(name, RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
-                    // Any subkey whose name contains the token after position 0 is deleted whole.
-                    // Other subkeys are searched recursively, so deletion can reach any depth
-                    // under the deployment key.
-                    if (subKeyName.IndexOf(token, StringComparison.CurrentCultureIgnoreCase) > 0)
-                        result.DeleteSubKeyTree(subKeyName);
-                    else
-                        DeleteAllDependencyKey(result, token);
+                    string[] subKeys = result.GetSubKeyNames();
+                    if (subKeys == null || subKeys.Length == 0)
+                        continue;
+
+                    foreach (string subKeyName in subKeys)
+                    {
+                        // Any subkey whose name contains the token after position 0 is deleted whole.
+                        // Other subkeys are searched recursively, so deletion can reach any depth
+                        // under the deployment key.
+                        if (subKeyName.IndexOf(token, StringComparison.CurrentCultureIgnoreCase) > 0)
+                            result.DeleteSubKeyTree(subKeyName);
+                        else
+                            DeleteAllDependencyKey(result, token);
+                    }
                 }
             }
         }
@@ -606,35 +606,41 @@ namespace DALRITRO.AddressManagement
         {
             IList<string> result = new List<string>();
 
-            RegistryKey marksKey = Registry.Users.OpenSubKey(sid + @"\Software\Classes\Software\Microsoft\Windows\CurrentVersion\Deployment\SideBySide\2.0\Marks");
-            if (marksKey != null)
+            using (RegistryKey marksKey = Registry.Users.OpenSubKey(sid + @"\Software\Classes\Software\Microsoft\Windows\CurrentVersion\Deployment\SideBySide\2.0\Marks"))
             {
-                string[] strings = marksKey.GetSubKeyNames();
-                if (strings != null)
+                if (marksKey != null)
                 {
-                    for (int i = 0; i < strings.Length; ++i)
+                    string[] strings = marksKey.GetSubKeyNames();
+                    if (strings != null)
                     {
-                        // Mark keys that already contain the main token are skipped. The rest are
-                        // treated as dependencies when one of their value names holds the main
-                        // token after position 0.
-                        if (strings[i].IndexOf(mainToken, StringComparison.CurrentCultureIgnoreCase) == -1)
+                        for (int i = 0; i < strings.Length; ++i)
                         {
-                            string[] subStrings = marksKey.OpenSubKey(strings[i]).GetValueNames();
-                            if (subStrings != null)
+                            // Mark keys that already contain the main token are skipped. The rest are
+                            // treated as dependencies when one of their value names holds the main
+                            // token after position 0.
+                            if (strings[i].IndexOf(mainToken, StringComparison.CurrentCultureIgnoreCase) == -1)
                             {
-                                for (int j = 0; j < subStrings.Length; ++j)
+                                string[] subStrings;
+                                using (RegistryKey markKey = marksKey.OpenSubKey(strings[i]))
                                 {
-                                    if (subStrings[j].IndexOf(mainToken, StringComparison.CurrentCultureIgnoreCase) > 0)
+                                    subStrings = markKey.GetValueNames();
+                                }
+                                if (subStrings != null)
+                                {
+                                    for (int j = 0; j < subStrings.Length; ++j)
                                     {
-                                        // The dependency token is the first run of non-underscore
-                                        // text between underscores in the mark key name. Names
-                                        // without that pattern are skipped.
-                                        Match match = Regex.Match(strings[i], @"_([^_]+)_");
-                                        if (!match.Success)
-                                            break;
+                                        if (subStrings[j].IndexOf(mainToken, StringComparison.CurrentCultureIgnoreCase) > 0)
+                                        {
+                                            // The dependency token is the first run of non-underscore
+                                            // text between underscores in the mark key name. Names
+                                            // without that pattern are skipped.
+                                            Match match = Regex.Match(strings[i], @"_([^_]+)_");
+                                            if (!match.Success)
+                                                break;
 
-                                        result.Add(match.Groups[1].Value);
-                                        break;
+                                            result.Add(match.Groups[1].Value);
+                                            break;
+                                        }
                                     }
                                 }
                             }
@@ -689,9 +695,15 @@ namespace DALRITRO.AddressManagement
                             {
                                 foreach (string metadataSubKeyName in subMetadataKey.GetSubKeyNames())
                                 {
+                                    int metadataSubKeyCount;
+                                    using (RegistryKey metadataSubKey = subMetadataKey.OpenSubKey(metadataSubKeyName))
+                                    {
+                                        metadataSubKeyCount = metadataSubKey.SubKeyCount;
+                                    }
+
                                     // PackageMetadata entries left with no subkeys are deleted, as
                                     // the token deletions above can empty them.
-                                    if (subMetadataKey.OpenSubKey(metadataSubKeyName).SubKeyCount == 0)
+                                    if (metadataSubKeyCount == 0)
                                         subMetadataKey.DeleteSubKey(metadataSubKeyName, false);
                                 }
                             }
