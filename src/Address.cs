@@ -283,7 +283,7 @@ namespace DALRITRO.AddressManagement
             XmlDocument sccommDoc = new XmlDocument();
             sccommDoc.Load(sccommFilePath);
 
-            bool isModifiedRevert = false;
+            bool isModified = false;
             foreach (XmlNode node in sccommDoc["configuration"]["appSettings"])
             {
                 // Throws a NullReferenceException if an "add" element has no "key" attribute.
@@ -291,11 +291,11 @@ namespace DALRITRO.AddressManagement
                     node.Attributes.GetNamedItem("key").Value == "remoteHost")
                 {
                     node.Attributes.GetNamedItem("value").Value = string.Format("{0}://{1}:{2}/SCClientService/", _protocol, _serviceAddress, _servicePort);
-                    isModifiedRevert = true;
+                    isModified = true;
                     break;
                 }
             }
-            if (!isModifiedRevert)
+            if (!isModified)
                 throw new Exception(MessageCannotFindServiceAddressSetting);
             
             sccommDoc.Save(sccommFilePath);
@@ -387,11 +387,11 @@ namespace DALRITRO.AddressManagement
         private void ClearReg()
         {
             using (
-                RegistryKey rkTestKey = Registry.CurrentUser.OpenSubKey(
+                RegistryKey deployKey = Registry.CurrentUser.OpenSubKey(
                     @"Software\Classes\Software\Microsoft\Windows\CurrentVersion\Deployment\SideBySide\2.0", true))
             {
-                if (rkTestKey != null)
-                    rkTestKey.DeleteSubKeyTree("2.0", false);
+                if (deployKey != null)
+                    deployKey.DeleteSubKeyTree("2.0", false);
             }
         }
 
@@ -404,9 +404,9 @@ namespace DALRITRO.AddressManagement
             foreach (string name in names)
             {
                 // The opened subkey is kept open while DeleteAllDependencyKey recurses into it.
-                using (RegistryKey result = key.OpenSubKey(name, RegistryKeyPermissionCheck.ReadWriteSubTree))
+                using (RegistryKey subKey = key.OpenSubKey(name, RegistryKeyPermissionCheck.ReadWriteSubTree))
                 {
-                    string[] subKeys = result.GetSubKeyNames();
+                    string[] subKeys = subKey.GetSubKeyNames();
                     if (subKeys == null || subKeys.Length == 0)
                         continue;
 
@@ -416,9 +416,9 @@ namespace DALRITRO.AddressManagement
                         // Other subkeys are searched recursively, so deletion can reach any depth
                         // under the deployment key.
                         if (subKeyName.IndexOf(token, StringComparison.CurrentCultureIgnoreCase) > 0)
-                            result.DeleteSubKeyTree(subKeyName);
+                            subKey.DeleteSubKeyTree(subKeyName);
                         else
-                            DeleteAllDependencyKey(result, token);
+                            DeleteAllDependencyKey(subKey, token);
                     }
                 }
             }
@@ -610,31 +610,31 @@ namespace DALRITRO.AddressManagement
             {
                 if (marksKey != null)
                 {
-                    string[] strings = marksKey.GetSubKeyNames();
-                    if (strings != null)
+                    string[] markNames = marksKey.GetSubKeyNames();
+                    if (markNames != null)
                     {
-                        for (int i = 0; i < strings.Length; ++i)
+                        for (int i = 0; i < markNames.Length; ++i)
                         {
                             // Mark keys that already contain the main token are skipped. The rest are
                             // treated as dependencies when one of their value names holds the main
                             // token after position 0.
-                            if (strings[i].IndexOf(mainToken, StringComparison.CurrentCultureIgnoreCase) == -1)
+                            if (markNames[i].IndexOf(mainToken, StringComparison.CurrentCultureIgnoreCase) == -1)
                             {
-                                string[] subStrings;
-                                using (RegistryKey markKey = marksKey.OpenSubKey(strings[i]))
+                                string[] valueNames;
+                                using (RegistryKey markKey = marksKey.OpenSubKey(markNames[i]))
                                 {
-                                    subStrings = markKey.GetValueNames();
+                                    valueNames = markKey.GetValueNames();
                                 }
-                                if (subStrings != null)
+                                if (valueNames != null)
                                 {
-                                    for (int j = 0; j < subStrings.Length; ++j)
+                                    for (int j = 0; j < valueNames.Length; ++j)
                                     {
-                                        if (subStrings[j].IndexOf(mainToken, StringComparison.CurrentCultureIgnoreCase) > 0)
+                                        if (valueNames[j].IndexOf(mainToken, StringComparison.CurrentCultureIgnoreCase) > 0)
                                         {
                                             // The dependency token is the first run of non-underscore
                                             // text between underscores in the mark key name. Names
                                             // without that pattern are skipped.
-                                            Match match = Regex.Match(strings[i], @"_([^_]+)_");
+                                            Match match = Regex.Match(markNames[i], @"_([^_]+)_");
                                             if (!match.Success)
                                                 break;
 
@@ -868,16 +868,16 @@ namespace DALRITRO.AddressManagement
 
                 if (isEdit)
                 {
-                    string appId = fingerprint;
+                    string certHash = fingerprint;
                     // If the service config gives no digital signature, the thumbprint of the
                     // LocalMachine\My certificate with subject "cn=localhost" is used instead.
-                    if (string.IsNullOrEmpty(appId))
-                        appId = Utility.GetThumbPrintBySubject(StoreName.My, StoreLocation.LocalMachine, "cn=localhost");
-                    LogMessage("MeeServer", "Thumb print: " + appId, EventLogEntryType.Information);
+                    if (string.IsNullOrEmpty(certHash))
+                        certHash = Utility.GetThumbPrintBySubject(StoreName.My, StoreLocation.LocalMachine, "cn=localhost");
+                    LogMessage("MeeServer", "Thumb print: " + certHash, EventLogEntryType.Information);
                     // If neither source gives a thumbprint, no sslcert binding is added.
-                    if (appId.Length > 0)
+                    if (certHash.Length > 0)
                     {
-                        parms = "http add sslcert ipport=0.0.0.0:" + port + " certhash=" + appId + "  appid={00000000-0000-0000-0000-000000000000}";
+                        parms = "http add sslcert ipport=0.0.0.0:" + port + " certhash=" + certHash + "  appid={00000000-0000-0000-0000-000000000000}";
                         LogMessage("MeeServer", "Launch program, filename: " + fileName + ", parm: " + parms, EventLogEntryType.Information);
                         exitCode = Utility.ExecuteProgramWithExitCode(fileName, parms);
                         LogMessage("MeeServer", "Program exit code: " + exitCode, EventLogEntryType.Information);
