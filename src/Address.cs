@@ -771,8 +771,7 @@ namespace DALRITRO.AddressManagement
                         if (logs != null)
                         {
                             string strToken = string.Format(":{0}/", port);
-                            int logLength = logs.Length;
-                            for (int i = 0; i < logLength; ++i)
+                            for (int i = 0; i < logs.Length; ++i)
                             {
                                 string log = logs[i].Trim();
                                 // The ":port/" token has to follow some text, so it only matches
@@ -819,9 +818,8 @@ namespace DALRITRO.AddressManagement
                         string[] logs = result.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                         if (logs != null)
                         {
-                            int logLength = logs.Length;
                             string strToken = string.Empty;
-                            for (int i = 0; i < logLength; ++i)
+                            for (int i = 0; i < logs.Length; ++i)
                             {
                                 if(logs[i].IndexOf("0.0.0.0:" + port) > 0)
                                 {
@@ -892,18 +890,16 @@ namespace DALRITRO.AddressManagement
                         string[] logs = result.Split(Environment.NewLine.ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                         if (logs != null)
                         {
-                            string tmp;
                             string strToken = string.Format(":{0}/", port);
-                            int logLength = logs.Length;
-                            for (int i = 0; i < logLength; ++i)
+                            for (int i = 0; i < logs.Length; ++i)
                             {
-                                tmp = logs[i].Trim();
-                                if (tmp.IndexOf(strToken) > 0)
+                                string log = logs[i].Trim();
+                                if (log.IndexOf(strToken) > 0)
                                 {
-                                    int start = tmp.IndexOf("http", StringComparison.CurrentCultureIgnoreCase);
+                                    int start = log.IndexOf("http", StringComparison.CurrentCultureIgnoreCase);
                                     if (start > 0)
                                     {
-                                        string url = tmp.Substring(start);
+                                        string url = log.Substring(start);
                                         parms = "http delete urlacl url=" + url;
                                         LogMessage("MeeServer", "Launch program, filename: " + fileName + ", parm: " + parms, EventLogEntryType.Information);
                                         exitCode = Utility.ExecuteProgramWithExitCode(fileName, parms);
